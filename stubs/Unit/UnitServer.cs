@@ -73,9 +73,9 @@ namespace Unit
                     t.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException)
             {
-                // the listener was stopped
+                // the listener was stopped, during or before the accept
             }
         }
 
@@ -101,12 +101,9 @@ namespace Unit
                     writer.WriteLine("val " + parts[1] + " " + value);
                 }
             }
-            catch (IOException)
+            catch
             {
-                // the link was dropped
-            }
-            catch (ObjectDisposedException)
-            {
+                // the link was dropped, or closed by Stop before it was served
             }
             lock (mClients) mClients.Remove(c);
             c.Close();
