@@ -75,12 +75,15 @@ namespace DirectShowLib
             { CameraControlProperty.Zoom, new[] { 100, 400, 10, 100 } },
         };
 
-        private readonly Dictionary<CameraControlProperty, int> mValues = new Dictionary<CameraControlProperty, int>
+        private readonly Dictionary<CameraControlProperty, int> mValues = new Dictionary<CameraControlProperty, int>();
+
+        public SimulatedCamera()
         {
-            { CameraControlProperty.Pan, 0 },
-            { CameraControlProperty.Tilt, 0 },
-            { CameraControlProperty.Zoom, 100 },
-        };
+            foreach (KeyValuePair<CameraControlProperty, int[]> r in Ranges)
+            {
+                mValues[r.Key] = r.Value[3];
+            }
+        }
 
         public int GetRange(CameraControlProperty property, out int min, out int max, out int steppingDelta, out int defaultValue, out CameraControlFlags flags)
         {
