@@ -120,8 +120,7 @@ namespace Service
 
         /// <summary>
         /// Reads each axis's range only to obtain its default, then writes pan, tilt and zoom in
-        /// that order as manual values. The cached mPan, mTilt and mZoom are not updated, so a
-        /// later setter call with the old value is skipped.
+        /// that order as manual values, and caches them in mPan, mTilt and mZoom.
         /// </summary>
         public void setPtzDefault()
         {
@@ -138,6 +137,9 @@ namespace Service
             mIcc.Set(CameraControlProperty.Pan, defPan, CameraControlFlags.Manual);
             mIcc.Set(CameraControlProperty.Tilt, defTilt, CameraControlFlags.Manual);
             mIcc.Set(CameraControlProperty.Zoom, defZoom, CameraControlFlags.Manual);
+            mPan = defPan;
+            mTilt = defTilt;
+            mZoom = defZoom;
         }
 
         /**

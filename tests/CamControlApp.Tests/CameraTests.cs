@@ -67,6 +67,13 @@ namespace CamControlApp.Tests
             Assert.Equal(0, camera.getPan());
             Assert.Equal(0, camera.getTilt());
             Assert.Equal(100, camera.getZoom());
+
+            camera.setPan(5);
+            camera.setTilt(-3);
+            camera.setZoom(250);
+            Assert.Equal(5, camera.getPan());
+            Assert.Equal(-3, camera.getTilt());
+            Assert.Equal(250, camera.getZoom());
         }
 
         [Fact]
