@@ -415,7 +415,7 @@ namespace ServiceWpf
                                 {
                                     return;
                                 }
-                                cameraIsRunning = mCamera.isCameraRunning();
+                                cameraIsRunning = null != mCamera && mCamera.isCameraRunning();
                                 if (cameraIsRunning)
                                 {// loop until the camera stops running.
                                     setStatus("Camera stopping.....");
@@ -455,12 +455,11 @@ namespace ServiceWpf
                             setStatus("New Camera Found...");
                             cameraNotBeenSetup = false;
                             setCameraStatus("New Camera Found...");
-                            // Polls 30 times at 20 ms, about 600 ms in all. If the dispatcher has
-                            // not created the camera by then, setup carries on with mCamera still
-                            // null.
-                            for (int i = 0; mCamera == null && 30 > i; i++)
+                            // Polls every 20 ms until the dispatcher has created the camera, so
+                            // setup never carries on with mCamera still null.
+                            while (mCamera == null)
                             {
-                                // wait 600 ms for the new camera to populate
+                                // wait for the new camera to populate
                                 if (mStop)
                                 {
                                     return;
@@ -813,7 +812,7 @@ namespace ServiceWpf
 
         private void buttonGoToPtzHome_Click(object sender, RoutedEventArgs e)
         {
-            tabCamera.Dispatcher.BeginInvoke(new Action(() => this.mCamera.setPtzDefault()));
+            tabCamera.Dispatcher.BeginInvoke(new Action(() => this.mCamera?.setPtzDefault()));
             setStatus("PTZ Home");
         }
 
