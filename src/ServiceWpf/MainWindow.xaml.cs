@@ -123,11 +123,11 @@ namespace ServiceWpf
                 // init, and this thread ends.
                 while (!mStop)
                 {
-                    mCore = new Core();
-                    if (!mCore.isNotConnected())
+                    Core core = mCore = new Core();
+                    if (!core.isNotConnected())
                     {
                         CoreMessage m = new CoreMessage("sys.md5-password", "");
-                        CoreMessage cm = mCore.getBlocking(m);
+                        CoreMessage cm = core.getBlocking(m);
                         if (null != cm && !cm.getValue().Equals(""))
                         {
                             setStatus("CS-700 connected.");
@@ -136,7 +136,7 @@ namespace ServiceWpf
                         }
                     }
 
-                    mCore.shutdown();
+                    core.shutdown();
                     mCore = null;
                     setStatus("Please connect CS-700 to USB");
                     Thread.Sleep(1000);
