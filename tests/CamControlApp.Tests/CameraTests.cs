@@ -53,12 +53,16 @@ namespace CamControlApp.Tests
             Environment.SetEnvironmentVariable("DIRECTSHOW_DEVICES", "CS-700 Video");
             Camera camera = new Camera(new CameraControl());
             camera.StartCamera(false, true);
-            camera.setPan(5);
-            camera.setTilt(-3);
-            camera.setZoom(250);
-            Assert.Equal(5, camera.getPan());
-            Assert.Equal(-3, camera.getTilt());
-            Assert.Equal(250, camera.getZoom());
+            void MoveAndCheck()
+            {
+                camera.setPan(5);
+                camera.setTilt(-3);
+                camera.setZoom(250);
+                Assert.Equal(5, camera.getPan());
+                Assert.Equal(-3, camera.getTilt());
+                Assert.Equal(250, camera.getZoom());
+            }
+            MoveAndCheck();
             Assert.Equal(100, camera.getZoomMin());
             Assert.Equal(400, camera.getZoomMax());
             Assert.Equal(10, camera.getZoomSteppingDelta());
@@ -68,12 +72,8 @@ namespace CamControlApp.Tests
             Assert.Equal(0, camera.getTilt());
             Assert.Equal(100, camera.getZoom());
 
-            camera.setPan(5);
-            camera.setTilt(-3);
-            camera.setZoom(250);
-            Assert.Equal(5, camera.getPan());
-            Assert.Equal(-3, camera.getTilt());
-            Assert.Equal(250, camera.getZoom());
+            // Moving back to the values from before Home must reach the camera again.
+            MoveAndCheck();
         }
 
         [Fact]
