@@ -115,7 +115,7 @@ namespace ServiceWpf
             // The window stays disabled until the connect loop below finds the unit and raises the
             // Connect click.
             this.IsEnabled = false;
-            Thread e1 = new Thread(() =>
+            Thread connectThread = new Thread(() =>
             {
                 // Polls once a second with a new Core for each try. The unit only counts as
                 // connected when the sys.md5-password query returns a non-empty value. On success
@@ -142,7 +142,7 @@ namespace ServiceWpf
                     Thread.Sleep(1000);
                 }
             });
-            e1.Start();
+            connectThread.Start();
         }
 
 
@@ -193,7 +193,7 @@ namespace ServiceWpf
             sync();
             setCameraStatus("CS-700 camera is off...");
             setStatus("Camera off");
-            Thread t1 = new Thread(() =>
+            Thread receiveThread = new Thread(() =>
             {
                                 
                 while (!mStop)
@@ -358,7 +358,7 @@ namespace ServiceWpf
                             // every state flag to its initial value. Then re-run the load logic,
                             // which starts a fresh connect-wait loop. Finally ask for the camera
                             // to start. The receive thread returns right after this.
-                            Thread blargh = new Thread(() =>
+                            Thread recoverThread = new Thread(() =>
                                 {
                                     this.Dispatcher.BeginInvoke(new Action(() =>
                                     {
@@ -373,7 +373,7 @@ namespace ServiceWpf
                                         mouseOverReadyCamera(null, null);
                                     }));
                                 });
-                            blargh.Start();
+                            recoverThread.Start();
                             return;
                         }
                     }
@@ -385,7 +385,7 @@ namespace ServiceWpf
                 }
             });
 
-            t1.Start();
+            receiveThread.Start();
             // This thread is the start camera/close camera state machine.
             //             mZoomRangeAdjusted, mStop, cameraStarted, cameraNotBeenSetup, cameraIsRunning
             //             cameraIsStreaming, cameraIsAvailable, cameraPreview, cameraStopped, firstTimeToStartTheCamera
@@ -428,7 +428,7 @@ namespace ServiceWpf
                                     // because the increment below makes it 101, which is past the
                                     // limit of 40.
                                     loopCount = 100;
-                                    setCameraSlidersInvisiblity(false);                     
+                                    setCameraSlidersEnabled(false);                     
                                     mouseOverReadyCamera(null, null);
                                 }
                                 loopCount++;
@@ -444,7 +444,7 @@ namespace ServiceWpf
                                 cameraInvisible = false;
                                 mouseOverCameraStart = false;
                                 setCameraTab(true);
-                                setCameraSlidersInvisiblity(true);
+                                setCameraSlidersEnabled(true);
                             }
                         }// start camera stuff    
                         else if (cameraNotBeenSetup)
@@ -466,7 +466,7 @@ namespace ServiceWpf
                                 }
                                 System.Threading.Thread.Sleep(20);
                             }
-                            setCameraSlidersInvisiblity(true);
+                            setCameraSlidersEnabled(true);
                             setCameraStatus("CS-700 camera is being setup...");
                             setStatus("CS-700 camera is being setup......");
                         }// camera set up  
@@ -477,7 +477,7 @@ namespace ServiceWpf
                             // 
                             // this system only starts the camera from the camera tab.
                             cameraStopped = false;
-                            setCameraSlidersInvisiblity(true);
+                            setCameraSlidersEnabled(true);
 
                             int i = 0;
                             // Waits up to 8 × 100 ms, about 800 ms, for the receive thread to
@@ -845,7 +845,7 @@ namespace ServiceWpf
             }
         }
 
-        public void setCameraSlidersInvisiblity(bool val)
+        public void setCameraSlidersEnabled(bool val)
         {   // Enables or disables the camera controls.        
             if (val)
             {
