@@ -685,7 +685,7 @@ namespace ServiceWpf
 
         private void Slider_onDragCompleted_Volume(object sender, DragCompletedEventArgs e)
         {
-            if (!(null == mCamera || false == mCamera.isCameraRunning()))
+            if (null != mCamera && mCamera.isCameraRunning())
             {
                 int intValue = (int)sliderVolume.Value;
                 string stringV = intValue.ToString();
@@ -698,7 +698,7 @@ namespace ServiceWpf
         /// </summary>
         private void Slider_OnMouseDown_Volume(object sender, MouseButtonEventArgs e)
         {
-            if (mCamera != null && false != mCamera.isCameraRunning())
+            if (mCamera != null && mCamera.isCameraRunning())
             {
                 int intValue = (int)sliderVolume.Value;
                 string stringV = intValue.ToString();
@@ -714,13 +714,12 @@ namespace ServiceWpf
         /// </summary>
         private void Slider_OnMouseUp_Volume(object sender, MouseButtonEventArgs e)
         {
-            int iCountQueue = 0;
-            if (mCamera != null && false != mCamera.isCameraRunning())
+            if (mCamera != null && mCamera.isCameraRunning())
             {
                 int intValue = (int)sliderVolume.Value;
                 string stringV = intValue.ToString();
                 this.mCore.addSliderValueChangedToQ(stringV);
-                iCountQueue = this.mCore.getSliderValueChangedQCount();
+                this.mCore.getSliderValueChangedQCount();
                 stringV = this.mCore.takeSliderValueChangedFromQ();
                 this.mCore.setSpeakerVolume(stringV);
             }
@@ -875,7 +874,6 @@ namespace ServiceWpf
         /// </summary>
         public bool mCameraCommands(mCameraCommandList val)
         {
-            bool returnval = false;
             switch (val){
                 case mCameraCommandList.startCamera:
                     tabCamera.Dispatcher.BeginInvoke(new Action(() => cameraStartComplete = this.mCamera.StartCamera(1 ==  this.cameraFirstAlreadyStreaming, videoDisplay)));              
@@ -898,7 +896,7 @@ namespace ServiceWpf
                 default:
                     break;
             }
-            return returnval;
+            return false;
         }
         // Helpers
         private void setupProperties()
