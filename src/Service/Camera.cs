@@ -32,11 +32,11 @@ namespace Service
         public void setPan(int pan)
         {
             if (mIcc == null) return;
-            // The cached value is updated even when Set fails, because hr is never checked, so a
+            // The cached value is updated even when Set fails, because its result is never checked, so a
             // failed write is not retried for the same value.
             if (mPan != pan)
             {
-                int hr = mIcc.Set(CameraControlProperty.Pan, pan, CameraControlFlags.Manual);
+                mIcc.Set(CameraControlProperty.Pan, pan, CameraControlFlags.Manual);
                 mPan = pan;
             }
         }
@@ -46,7 +46,7 @@ namespace Service
             if (mIcc == null) return;
             if (mTilt != tilt)
             {
-                int hr = mIcc.Set(CameraControlProperty.Tilt, tilt, CameraControlFlags.Manual);
+                mIcc.Set(CameraControlProperty.Tilt, tilt, CameraControlFlags.Manual);
                 mTilt = tilt;
             }
         }
@@ -56,7 +56,7 @@ namespace Service
             if (mIcc == null) return;
             if (mZoom != zoom)
             {
-                int hr = mIcc.Set(CameraControlProperty.Zoom, zoom, CameraControlFlags.Manual);
+                mIcc.Set(CameraControlProperty.Zoom, zoom, CameraControlFlags.Manual);
                 mZoom = zoom;
             }
         }
@@ -64,30 +64,30 @@ namespace Service
         public int getPan()
         {
             if (mIcc == null) return 0;
-            int defPan;
+            int pan;
             CameraControlFlags currentFlags;
-            // The current value is returned whatever hr is; on a failed call it is whatever the
+            // The current value is returned whatever Get returns; on a failed call it is whatever the
             // out parameter holds.
-            int hr = mIcc.Get(CameraControlProperty.Pan, out defPan, out currentFlags);
-            return defPan;
+            mIcc.Get(CameraControlProperty.Pan, out pan, out currentFlags);
+            return pan;
         }
 
         public int getTilt()
         {
             if (mIcc == null) return 0;
-            int defPan;
+            int tilt;
             CameraControlFlags currentFlags;
-            int hr = mIcc.Get(CameraControlProperty.Tilt, out defPan, out currentFlags);
-            return defPan;
+            mIcc.Get(CameraControlProperty.Tilt, out tilt, out currentFlags);
+            return tilt;
         }
 
         public int getZoom()
         {
             if (mIcc == null) return 0;
-            int defZoom;
+            int zoom;
             CameraControlFlags currentFlags;
-            int hr = mIcc.Get(CameraControlProperty.Zoom, out defZoom, out currentFlags);
-            return defZoom;
+            mIcc.Get(CameraControlProperty.Zoom, out zoom, out currentFlags);
+            return zoom;
         }
 
         public int getZoomMin()
@@ -96,7 +96,7 @@ namespace Service
             if (mIcc == null) return 1;
             int loZoom, hiZoom, delZoom, defZoom;
             CameraControlFlags currentFlags;
-            int temp = mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
+            mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
             return loZoom;
         }
 
@@ -105,7 +105,7 @@ namespace Service
             if (mIcc == null) return 400;
             int loZoom, hiZoom, delZoom, defZoom;
             CameraControlFlags currentFlags;
-            int temp = mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
+            mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
             return hiZoom;
         }
 
@@ -114,7 +114,7 @@ namespace Service
             if (mIcc == null) return 1;
             int loZoom, hiZoom, delZoom, defZoom;
             CameraControlFlags currentFlags;
-            int temp = mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
+            mIcc.GetRange(CameraControlProperty.Zoom, out loZoom, out hiZoom, out delZoom, out defZoom, out currentFlags);
             return delZoom;
         }
 
@@ -208,9 +208,9 @@ namespace Service
                             CameraControlFlags flags;
                             // Seeds the cache from the device so the first setter call compares
                             // against real values.
-                            int res2 = mIcc.Get(CameraControlProperty.Zoom, out mZoom, out flags);
-                            res2 = mIcc.Get(CameraControlProperty.Pan, out mPan, out flags);
-                            res2 = mIcc.Get(CameraControlProperty.Tilt, out mTilt, out flags);
+                            mIcc.Get(CameraControlProperty.Zoom, out mZoom, out flags);
+                            mIcc.Get(CameraControlProperty.Pan, out mPan, out flags);
+                            mIcc.Get(CameraControlProperty.Tilt, out mTilt, out flags);
                         }
                         catch
                         {
@@ -245,8 +245,7 @@ namespace Service
                 String name = cameraChoice.Devices[i].Name;
                 if (name.Equals("CS-700") || name.Equals("CS-700 Video"))
                 {
-                    DsDevice camDevice = null;
-                    camDevice = cameraChoice.Devices[i];
+                    DsDevice camDevice = cameraChoice.Devices[i];
 
                     if (camDevice != null)
                     {
