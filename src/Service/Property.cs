@@ -86,7 +86,7 @@ namespace Service
             {
                 if (widget.GetType() == typeof(TextBox))
                 {
-                    ((TextBox)widget).PreviewTextInput += new TextCompositionEventHandler(Property_PreviewTextInput);
+                    widget.PreviewTextInput += new TextCompositionEventHandler(Property_PreviewTextInput);
                 }
                 else if (widget.GetType() == typeof(CheckBox))
                 {
@@ -95,15 +95,15 @@ namespace Service
                 else if(widget.GetType() == typeof(Slider))
                 {
                     ((Slider)widget).ValueChanged += new RoutedPropertyChangedEventHandler<double>(Property_ValueChanged);
-                    ((Slider)widget).PreviewMouseDown += new MouseButtonEventHandler(Property_PreviewMouseDown);
-                    ((Slider)widget).PreviewKeyDown += new KeyEventHandler(Property_PreviewKeyDown);
-                    ((Slider)widget).MouseUp += new MouseButtonEventHandler(Property_MouseUp);
+                    widget.PreviewMouseDown += new MouseButtonEventHandler(Property_PreviewMouseDown);
+                    widget.PreviewKeyDown += new KeyEventHandler(Property_PreviewKeyDown);
+                    widget.MouseUp += new MouseButtonEventHandler(Property_MouseUp);
                 }
                 else if (widget.GetType() == typeof(ComboBox))
                 {
                     ((ComboBox)widget).SelectionChanged += new SelectionChangedEventHandler(Property_SelectionChanged);
-                    ((ComboBox)widget).PreviewMouseDown += new MouseButtonEventHandler(Property_PreviewMouseDown);
-                    ((ComboBox)widget).PreviewKeyDown += new KeyEventHandler(Property_PreviewKeyDown);
+                    widget.PreviewMouseDown += new MouseButtonEventHandler(Property_PreviewMouseDown);
+                    widget.PreviewKeyDown += new KeyEventHandler(Property_PreviewKeyDown);
                 }
             }
         }
