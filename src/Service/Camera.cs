@@ -32,8 +32,8 @@ namespace Service
         public void setPan(int pan)
         {
             if (mIcc == null) return;
-            // The cached value is updated even when Set fails, because its result is never checked, so a
-            // failed write is not retried for the same value.
+            // The cached value is updated even when Set fails, because its result is never checked,
+            // so a failed write is not retried for the same value.
             if (mPan != pan)
             {
                 mIcc.Set(CameraControlProperty.Pan, pan, CameraControlFlags.Manual);
